@@ -1,6 +1,7 @@
 import assert from 'node:assert/strict';
 import fs from 'node:fs';
 import path from 'node:path';
+import net from 'node:net';
 import { execFileSync, spawn } from 'node:child_process';
 import { once } from 'node:events';
 import { after, before, test } from 'node:test';
@@ -50,6 +51,11 @@ test('TLS: good chain with trusted local CA, key mismatch, other host, untrusted
   assert.equal((await request('close')).code, 'closed');
   await once(child, 'exit');
   assert.equal(fs.existsSync(path.join(home, 'run', 'first-run.pid')), false);
+  const taken = net.createServer().listen(8443);
+  await once(taken, 'listening');
+  assert.equal(call('service.mjs', 'start', home).code, 'gateway_port_unavailable');
+  assert.equal(call('service.mjs', 'status', home).code, 'stopped_or_unhealthy');
+  taken.close();
   try {
     assert.equal(call('service.mjs', 'start', home).code, 'started');
     assert.equal(call('service.mjs', 'status', home).code, 'running');

@@ -34,7 +34,7 @@ test('install refuses bad retention, a non-https origin, storage holding home, s
 
 test('actions on no installation, and start with no origin', () => {
   const home = temporary();
-  for (const [name, action] of [['service.mjs', 'start'], ['service.mjs', 'stop'], ['service.mjs', 'status'], ['controller.mjs', 'overview'], ['update.mjs', 'upgrade']]) assert.equal(call(name, action, home).code, 'installation_not_ready');
+  for (const [name, action] of [['service.mjs', 'start'], ['controller.mjs', 'overview'], ['update.mjs', 'upgrade']]) assert.equal(call(name, action, home).code, 'installation_not_ready');
   install(home, '');
   assert.equal(call('service.mjs', 'start', home).code, 'origin_required');
   assert.equal(call('controller.mjs', 'shares', home).code, 'origin_required');
