@@ -11,7 +11,8 @@ export const bundle = fileURLToPath(new URL('../bundle/', import.meta.url));
 const homeArgument = process.argv.indexOf('--home');
 export const home = homeArgument > 0 ? path.resolve(process.argv[homeArgument + 1]) : '';
 export const at = (...parts) => path.join(home, ...parts);
-export const installed = () => fs.existsSync(at('installation.json'));
+export const exists = (...parts) => fs.existsSync(at(...parts));
+export const installed = () => exists('installation.json');
 export const readJSON = file => JSON.parse(fs.readFileSync(file, 'utf8'));
 export const writeJSON = (file, value, mode = 0o600) => { fs.mkdirSync(path.dirname(file), { recursive: true }); fs.writeFileSync(file, JSON.stringify(value, null, 2), { mode }); fs.chmodSync(file, mode); };
 export const answer = (ok, code, extra = {}) => ({ ok, code, ...extra });
@@ -45,7 +46,7 @@ export function alive(pid) {
 
 // The update marker's state: null when there is none, else whether the update that wrote it still runs.
 export function updateMarker() {
-  if (!fs.existsSync(at('run', 'update.json'))) return null;
+  if (!exists('run', 'update.json')) return null;
   const marker = readJSON(at('run', 'update.json'));
   return { ...marker, running: alive(marker.pid) };
 }

@@ -5,9 +5,8 @@ import fs from 'node:fs';
 import net from 'node:net';
 import readline from 'node:readline';
 import tls from 'node:tls';
-import { answer, at, readJSON, settings, writeJSON } from './common.mjs';
+import { answer, at, exists, readJSON, settings, writeJSON } from './common.mjs';
 
-const exists = (...parts) => fs.existsSync(at(...parts));
 const certificates = file => (fs.readFileSync(file, 'utf8').match(/-----BEGIN CERTIFICATE-----[^-]+-----END CERTIFICATE-----/g) ?? []).map(pem => new X509Certificate(pem));
 const issues = (certificate, issuer) => certificate.checkIssued(issuer) && certificate.verify(issuer.publicKey);
 

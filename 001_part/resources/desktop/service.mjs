@@ -3,7 +3,7 @@
 import fs from 'node:fs';
 import net from 'node:net';
 import { spawn } from 'node:child_process';
-import { alive, answer, at, healthy, installed, pidOf, readJSON, run, settings, sleep, updateMarker } from './common.mjs';
+import { alive, answer, at, exists, healthy, installed, pidOf, readJSON, run, settings, sleep, updateMarker } from './common.mjs';
 
 const action = process.argv[2], backend = 'http://127.0.0.1:3000/health';
 const gatewayURL = () => `https://127.0.0.1:${readJSON(at('config', 'tls.json')).port}/health`;
@@ -44,7 +44,7 @@ async function start() {
   if (await healthy(backend)) return answer(true, 'running');
   launch('server', [], values);
   if (!await waitFor(() => healthy(backend))) { await stop(['server']); return answer(false, 'stopped_or_unhealthy'); }
-  if (fs.existsSync(at('config', 'tls.json'))) {
+  if (exists('config', 'tls.json')) {
     const { port } = readJSON(at('config', 'tls.json'));
     if (await portTaken(port)) { await stop(['server']); return answer(false, 'gateway_port_unavailable'); }
     const gateway = launch('gateway', ['--gateway', '--home', at()], values);
@@ -60,10 +60,10 @@ await run('operator_failed', async () => {
   if (!installed()) return answer(false, 'installation_not_ready');
   if (action === 'start') return await start();
   if (action === 'stop') {
-    await stop(fs.existsSync(at('run')) ? fs.readdirSync(at('run')).filter(file => file.endsWith('.pid')).map(file => file.slice(0, -4)) : []);
+    await stop(exists('run') ? fs.readdirSync(at('run')).filter(file => file.endsWith('.pid')).map(file => file.slice(0, -4)) : []);
     return answer(true, 'stopped');
   }
   if (action !== 'status') return answer(false, 'operator_failed');
-  const running = await healthy(backend) && (!fs.existsSync(at('config', 'tls.json')) || await healthy(gatewayURL()));
+  const running = await healthy(backend) && (!exists('config', 'tls.json') || await healthy(gatewayURL()));
   return answer(running, running ? 'running' : 'stopped_or_unhealthy');
 });

@@ -3,7 +3,7 @@
 // configuration and recordings and a rollback copy in rollback/, and never starts the service.
 import fs from 'node:fs';
 import path from 'node:path';
-import { alive, answer, at, bundle, installed, pidOf, readJSON, run, runtimeVersion, updateMarker, writeJSON } from './common.mjs';
+import { alive, answer, at, bundle, exists, installed, pidOf, readJSON, run, runtimeVersion, updateMarker, writeJSON } from './common.mjs';
 
 const action = process.argv[2], parts = ['runtime', 'server'], node = at('runtime', 'bin', 'node.exe');
 const mark = stage => writeJSON(at('run', 'update.json'), { pid: process.pid, stage });
@@ -44,7 +44,7 @@ function repair() {
   if (marker.running) return answer(false, 'update_in_progress');
   if (marker.stage === 'swapped') { finish(); return answer(true, 'update_repaired_stopped', { node }); }
   for (const part of parts) {
-    if (!fs.existsSync(at('rollback', part))) continue;
+    if (!exists('rollback', part)) continue;
     fs.rmSync(at(part), { recursive: true, force: true });
     fs.renameSync(at('rollback', part), at(part));
   }
