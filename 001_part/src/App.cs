@@ -34,7 +34,7 @@ sealed class SetupWindow:Form{
   foreach(var item in new[]{Tuple.Create("Validate TLS","tls.configure"),Tuple.Create("Request Account Approval","enrollment.start"),Tuple.Create("Check Approval","enrollment.poll"),Tuple.Create("Resume Saved Approval","enrollment.resume"),Tuple.Create("Renew Saved Approval","enrollment.renew"),Tuple.Create("Set DVR Login","password.configure")}){
    string action=item.Item2;var button=DVRText.Bind(new Button{AutoSize=true},item.Item1);button.Click+=async(s,e)=>await Perform(action);actions.Controls.Add(button);controls.Add(button);
   }var manage=DVRText.Bind(new Button{AutoSize=true},"Manage Account");manage.Click+=(s,e)=>{
-   try{Process.Start(new ProcessStartInfo("https://dvr-account.example/manage"){UseShellExecute=true});}catch{status.Text=DVRText.Get("Account browser could not open.");}};actions.Controls.Add(manage);layout.Controls.Add(actions,0,y++);layout.SetColumnSpan(actions,2);
+   try{using(Process.Start(new ProcessStartInfo("https://dvr-account.example/manage"){UseShellExecute=true})){}}catch{status.Text=DVRText.Get("Account browser could not open.");}};actions.Controls.Add(manage);layout.Controls.Add(actions,0,y++);layout.SetColumnSpan(actions,2);
   status.MaximumSize=new Size(600,0);layout.Controls.Add(status,0,y);layout.SetColumnSpan(status,2);
   FormClosing+=async(s,e)=>{if(closing)return;e.Cancel=true;if(busy){status.Text=DVRText.Get("Wait for the current setup request.");return;}password.Clear();busy=true;await CloseSession();closing=true;Close();};
   DVRText.Apply(this);
@@ -44,7 +44,7 @@ sealed class SetupWindow:Form{
    var startInfo=new ProcessStartInfo(executable,DesktopApp.Quote(broker)+" --home "+DesktopApp.Quote(directory));startInfo.UseShellExecute=false;startInfo.CreateNoWindow=true;startInfo.RedirectStandardInput=true;startInfo.RedirectStandardOutput=true;startInfo.RedirectStandardError=true;
    var allowed=new HashSet<string>(new[]{"PATH","HOME","USER","USERPROFILE","LOCALAPPDATA","APPDATA","SYSTEMROOT","WINDIR","COMSPEC","PATHEXT","TEMP","TMP","LANG","LC_ALL"},StringComparer.OrdinalIgnoreCase);
    foreach(var key in startInfo.EnvironmentVariables.Keys.Cast<string>().ToArray())if(!allowed.Contains(key))startInfo.EnvironmentVariables.Remove(key);
-   process=Process.Start(startInfo);process.StandardError.BaseStream.CopyToAsync(Stream.Null);
+   if(process!=null)process.Dispose();process=Process.Start(startInfo);process.StandardError.BaseStream.CopyToAsync(Stream.Null);
   }
   await process.StandardInput.WriteLineAsync(json.Serialize(new{action,values}));await process.StandardInput.FlushAsync();var read=ReadBoundedLine(process.StandardOutput);
   if(await Task.WhenAny(read,Task.Delay(action=="password.configure"?60000:20000))!=read){process.Kill();throw new IOException();}

@@ -181,9 +181,9 @@ internal sealed class DesktopApp : Form {
             try {
                 object value;
                 if ((action == "install" || action == "upgrade") && result.TryGetValue("node", out value) && ValidPath(value as string)) { node.Text = value as string; Save(); }
-                if (action == "configuration" && result.TryGetValue("configurationPath", out value) && ValidPath(value as string)) { Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), Quote(value as string)) { UseShellExecute = false }); return; }
+                if (action == "configuration" && result.TryGetValue("configurationPath", out value) && ValidPath(value as string)) { using (Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), Quote(value as string)) { UseShellExecute = false })) { } return; }
                 Uri uri;
-                if (result.TryGetValue("url", out value) && Uri.TryCreate(value as string, UriKind.Absolute, out uri) && uri.Scheme == "https" && string.IsNullOrEmpty(uri.UserInfo)) Process.Start(new ProcessStartInfo(DVRText.DashboardURL(uri)) { UseShellExecute = true });
+                if (result.TryGetValue("url", out value) && Uri.TryCreate(value as string, UriKind.Absolute, out uri) && uri.Scheme == "https" && string.IsNullOrEmpty(uri.UserInfo)) using (Process.Start(new ProcessStartInfo(DVRText.DashboardURL(uri)) { UseShellExecute = true })) { }
             } catch { status.Text = DVRText.Get("Could not open the configured browser or folder."); Reveal(); }
         }
         else Reveal();
