@@ -18,12 +18,12 @@ const deadPid = () => spawnSync('true').pid;
 const mark = (home, stage) => { fs.mkdirSync(path.join(home, 'run'), { recursive: true }); fs.writeFileSync(path.join(home, 'run', 'update.json'), JSON.stringify({ pid: deadPid(), stage })); };
 
 test('upgrade of a stopped installation replaces runtime and server and keeps configuration and a rollback', () => {
-  const { home, server } = installed(), settings = fs.readFileSync(path.join(home, 'config', 'settings.json'), 'utf8');
+  const { home, server, marker } = installed(), settings = fs.readFileSync(path.join(home, 'config', 'settings.json'), 'utf8');
   assert.deepEqual(call('update.mjs', 'upgrade', home), { ok: true, code: 'updated_stopped', node: path.join(home, 'runtime', 'bin', 'node.exe') });
   assert.equal(fs.readFileSync(server, 'utf8'), bundled);
   assert.match(fs.readFileSync(path.join(home, 'rollback', 'server', 'dvr-server.mjs'), 'utf8'), /old/);
   assert.equal(fs.readFileSync(path.join(home, 'config', 'settings.json'), 'utf8'), settings);
-  assert.equal(fs.existsSync(path.join(home, 'run', 'update.json')), false);
+  assert.equal(fs.existsSync(marker), false);
 });
 
 test('upgrade refuses while the server runs, enrollment is open or a marker is left; repair with no marker', () => {

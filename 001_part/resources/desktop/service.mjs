@@ -6,7 +6,7 @@ import { spawn } from 'node:child_process';
 import { alive, answer, at, exists, healthy, installed, pidOf, readJSON, run, settings, sleep, updateMarker } from './common.mjs';
 
 const action = process.argv[2], backend = 'http://127.0.0.1:3000/health';
-const gatewayURL = () => `https://127.0.0.1:${readJSON(at('config', 'tls.json')).port}/health`;
+const gatewayURL = (port = readJSON(at('config', 'tls.json')).port) => `https://127.0.0.1:${port}/health`;
 
 async function waitFor(check, ms = 15000) {
   for (const end = Date.now() + ms; Date.now() < end; await sleep(200)) if (await check()) return true;
@@ -50,7 +50,7 @@ async function start() {
     const gateway = launch('gateway', ['--gateway', '--home', at()], values);
     const exited = new Promise(resolve => gateway.once('exit', () => resolve(true)));
     const failure = await Promise.race([exited, sleep(1000).then(() => false)]) ? 'gateway_configuration_invalid'
-      : !await waitFor(() => healthy(gatewayURL())) ? 'gateway_unhealthy' : null;
+      : !await waitFor(() => healthy(gatewayURL(port))) ? 'gateway_unhealthy' : null;
     if (failure) { await stop(['gateway', 'server']); return answer(false, failure); }
   }
   return answer(true, 'started');
