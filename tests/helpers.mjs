@@ -8,7 +8,7 @@ import { spawn, spawnSync } from 'node:child_process';
 import { after } from 'node:test';
 import { fileURLToPath } from 'node:url';
 
-export const desktop = fileURLToPath(new URL('../001_part/bin/Debug/net48/', import.meta.url));
+export const desktop = fileURLToPath(new URL('../OdysseyHomeDVR/bin/Debug/net48/', import.meta.url));
 export const resources = path.join(desktop, 'resources', 'desktop');
 export const node = path.join(desktop, 'resources', 'bundle', 'runtime', 'bin', 'node.exe');
 const allowed = ['PATH', 'HOME', 'USER', 'USERPROFILE', 'LOCALAPPDATA', 'APPDATA', 'SYSTEMROOT', 'WINDIR', 'COMSPEC', 'PATHEXT', 'TEMP', 'TMP', 'LANG', 'LC_ALL'];

@@ -4,10 +4,10 @@ import path from 'node:path';
 import { spawn, spawnSync } from 'node:child_process';
 import { test } from 'node:test';
 import { fileURLToPath } from 'node:url';
-import { sleep } from '../001_part/resources/desktop/common.mjs';
+import { sleep } from '../OdysseyHomeDVR/resources/desktop/common.mjs';
 import { temporary } from './helpers.mjs';
 
-const setup = fileURLToPath(new URL('../002_part/bin/Debug/net48/Setup.exe', import.meta.url));
+const setup = fileURLToPath(new URL('../Setup/bin/Debug/net48/Setup.exe', import.meta.url));
 
 test('Setup.exe under Xvfb: Install unpacks a new version folder, writes the shortcut and starts the desktop', async () => {
   const home = temporary(), versions = path.join(home, '.local', 'share', 'OdysseyHomeDVRDesktop', 'versions');
