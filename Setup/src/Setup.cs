@@ -20,25 +20,23 @@ internal static class Setup
     [STAThread] static int Main()
     {
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
-        using (Form f = new Form()) {
-            f.Text = "Odyssey Home DVR Setup"; f.ClientSize = new Size(560, 260); f.FormBorderStyle = FormBorderStyle.FixedDialog;
-            f.MaximizeBox = false; f.MinimizeBox = false; f.StartPosition = FormStartPosition.CenterScreen;
-            f.AutoScaleMode = AutoScaleMode.Dpi; f.Font = new Font("Segoe UI", 10F); f.BackColor = SystemColors.Window;
-            TableLayoutPanel root;
-            using (root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(24), ColumnCount = 1 }) {
-                root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); f.Controls.Add(root);
+        using (Form form = new Form()) {
+            form.Text = "Odyssey Home DVR Setup"; form.ClientSize = new Size(560, 260); form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.MaximizeBox = false; form.MinimizeBox = false; form.StartPosition = FormStartPosition.CenterScreen;
+            form.AutoScaleMode = AutoScaleMode.Dpi; form.Font = new Font("Segoe UI", 10F); form.BackColor = SystemColors.Window;
+            using (TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(24), ColumnCount = 1 }) {
+                root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); form.Controls.Add(root);
                 root.Controls.Add(new Label { Text = "Odyssey Home DVR", Font = new Font("Segoe UI", 20F, FontStyle.Bold), AutoSize = true }, 0, 0);
                 root.Controls.Add(new Label { Text = "Unsigned beta - install for " + Environment.UserName, AutoSize = true, MaximumSize = new Size(500, 0), Margin = new Padding(0, 16, 0, 8) }, 0, 1);
                 root.Controls.Add(new Label { Text = "The server stays stopped until you finish setup and choose Start DVR.", AutoSize = true, MaximumSize = new Size(500, 0) }, 0, 2);
-                FlowLayoutPanel actions; Button install;
-                using (actions = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft }) {
+                using (FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft }) {
                     Button cancel = new Button { Text = "Cancel", AutoSize = true, Padding = new Padding(12, 6, 12, 6) };
-                    install = new Button { Text = "Install", AutoSize = true, Padding = new Padding(12, 6, 12, 6) };
+                    Button install = new Button { Text = "Install", AutoSize = true, Padding = new Padding(12, 6, 12, 6) };
                     actions.Controls.Add(cancel); actions.Controls.Add(install);
-                    root.Controls.Add(actions, 0, 3); cancel.DialogResult = DialogResult.Cancel; install.DialogResult = DialogResult.OK; f.AcceptButton = install; f.CancelButton = cancel;
+                    root.Controls.Add(actions, 0, 3); cancel.DialogResult = DialogResult.Cancel; install.DialogResult = DialogResult.OK; form.AcceptButton = install; form.CancelButton = cancel;
                     // Any result other than OK, including Esc or closing the window, exits with 0
                     // before the disk is touched.
-                    if (f.ShowDialog() != DialogResult.OK) return 0;
+                    if (form.ShowDialog() != DialogResult.OK) return 0;
                 }
             }
         }
@@ -49,25 +47,25 @@ internal static class Setup
             // Walks from the target's parent up to the root, where GetDirectoryName yields null.
             // Any existing ancestor that is a reparse point, such as a junction or symlink, aborts
             // the install.
-            for (string d = Path.GetDirectoryName(target); !string.IsNullOrEmpty(d); d = Path.GetDirectoryName(d)) if (Directory.Exists(d) && (File.GetAttributes(d) & FileAttributes.ReparsePoint) != 0) throw new IOException();
+            for (string directory = Path.GetDirectoryName(target); !string.IsNullOrEmpty(directory); directory = Path.GetDirectoryName(directory)) if (Directory.Exists(directory) && (File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0) throw new IOException();
             Directory.CreateDirectory(target);
-            using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("desktop.zip")) using (ZipArchive z = new ZipArchive(s)) {
-                long total = 0; foreach (ZipArchiveEntry e in z.Entries) {
-                    string[] parts = e.FullName.Replace('\\', '/').TrimEnd('/').Split('/');
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("desktop.zip")) using (ZipArchive archive = new ZipArchive(stream)) {
+                long total = 0; foreach (ZipArchiveEntry entry in archive.Entries) {
+                    string[] parts = entry.FullName.Replace('\\', '/').TrimEnd('/').Split('/');
                     // Rejects empty, "." or ".." segments, names ending in a space or dot, and
                     // invalid filename characters. It also rejects entries whose Unix mode, held
                     // in the high 16 bits of ExternalAttributes, has the symlink file type 0xA000.
-                    if (parts.Any(p => string.IsNullOrEmpty(p) || p == "." || p == ".." || p.EndsWith(" ") || p.EndsWith(".") || p.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) || ((e.ExternalAttributes >> 16) & 0xF000) == unchecked((int)0xA000)) throw new IOException();
+                    if (parts.Any(part => string.IsNullOrEmpty(part) || part == "." || part == ".." || part.EndsWith(" ") || part.EndsWith(".") || part.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000) throw new IOException();
                     // Sums the declared uncompressed sizes against a 2 GiB cap (2L << 30). The
                     // checked addition turns an overflow into an exception, which the catch below
                     // handles.
-                    total = checked(total + e.Length); if (total > 2L << 30) throw new IOException();
+                    total = checked(total + entry.Length); if (total > 2L << 30) throw new IOException();
                     // Compares against target plus a separator, ignoring case, so that a sibling
                     // such as target + "x" does not pass.
-                    string p2 = Path.GetFullPath(Path.Combine(target, Path.Combine(parts))); if (!p2.StartsWith(target + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException();
+                    string destination = Path.GetFullPath(Path.Combine(target, Path.Combine(parts))); if (!destination.StartsWith(target + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException();
                     // A trailing "/" marks a directory entry. CreateNew throws if the file already
                     // exists, so a duplicate entry name aborts the install.
-                    if (e.FullName.EndsWith("/")) Directory.CreateDirectory(p2); else { Directory.CreateDirectory(Path.GetDirectoryName(p2)); using (Stream o = e.Open()) using (FileStream x = new FileStream(p2, FileMode.CreateNew)) o.CopyTo(x); }
+                    if (entry.FullName.EndsWith("/")) Directory.CreateDirectory(destination); else { Directory.CreateDirectory(Path.GetDirectoryName(destination)); using (Stream input = entry.Open()) using (FileStream output = new FileStream(destination, FileMode.CreateNew)) input.CopyTo(output); }
                 }
             }
             // The executable must sit at the archive root.
