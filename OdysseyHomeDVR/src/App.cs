@@ -16,7 +16,7 @@ using System.Windows.Forms;
 sealed class SetupWindow:Form{
  string executable,directory,broker;Process process;bool busy,closing,paired;
  TextBox certificate=new TextBox(),key=new TextBox(),ca=new TextBox(),username=new TextBox(),password=new TextBox{UseSystemPasswordChar=true};
- CheckBox trustCA=DVRText.Bind(new CheckBox{AutoSize=true},"I trust the selected local CA"),trustProxy=DVRText.Bind(new CheckBox{AutoSize=true},"Allow this computer's TLS gateway on loopback");
+ CheckBox trustCA=DVRText.Bind(new CheckBox{AutoSize=true},"I trust the selected local CA"),loopbackGateway=DVRText.Bind(new CheckBox{AutoSize=true},"Allow this computer's TLS gateway on loopback");
  Label status=DVRText.Bind(new Label{AutoSize=true},"DVR stays stopped during setup.");List<Control> controls=new List<Control>();string origin="";JavaScriptSerializer json=new JavaScriptSerializer();
  public SetupWindow(string node,string home,string resources){
   executable=node;directory=home;broker=Path.Combine(resources,"first-run.mjs");
@@ -29,7 +29,7 @@ sealed class SetupWindow:Form{
    var choose=DVRText.Bind(new Button{AutoSize=true},"Choose...");choose.Click+=(s,e)=>{using(var dialog=new OpenFileDialog{CheckFileExists=true})if(dialog.ShowDialog(this)==DialogResult.OK)textBox.Text=dialog.FileName;};layout.Controls.Add(choose,1,y++);controls.Add(textBox);controls.Add(choose);
   }trustCA.MaximumSize=new Size(600,0);layout.Controls.Add(trustCA,0,y++);layout.SetColumnSpan(trustCA,2);controls.Add(trustCA);
   foreach(var item in new[]{Tuple.Create("DVR username",username),Tuple.Create("DVR password (15-128 bytes)",password)}){layout.Controls.Add(DVRText.Bind(new Label{AutoSize=true,MaximumSize=new Size(570,0)},item.Item1),0,y++);item.Item2.Dock=DockStyle.Fill;layout.Controls.Add(item.Item2,0,y++);controls.Add(item.Item2);}
-  trustProxy.MaximumSize=new Size(600,0);layout.Controls.Add(trustProxy,0,y++);layout.SetColumnSpan(trustProxy,2);controls.Add(trustProxy);
+  loopbackGateway.MaximumSize=new Size(600,0);layout.Controls.Add(loopbackGateway,0,y++);layout.SetColumnSpan(loopbackGateway,2);controls.Add(loopbackGateway);
   var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true};
   foreach(var item in new[]{Tuple.Create("Validate TLS","tls.configure"),Tuple.Create("Request Account Approval","enrollment.start"),Tuple.Create("Check Approval","enrollment.poll"),Tuple.Create("Resume Saved Approval","enrollment.resume"),Tuple.Create("Renew Saved Approval","enrollment.renew"),Tuple.Create("Set DVR Login","password.configure")}){
    string action=item.Item2;var button=DVRText.Bind(new Button{AutoSize=true},item.Item1);button.Click+=async(s,e)=>await Perform(action);actions.Controls.Add(button);controls.Add(button);
@@ -55,11 +55,11 @@ sealed class SetupWindow:Form{
   if(process!=null){await Task.Run(()=>{try{if(!process.WaitForExit(5000))process.Kill();}catch{}});process.Dispose();process=null;}
  }
  async Task Perform(string action){if(busy)return;
-  if(action=="password.configure"&&(!paired||!trustProxy.Checked||Encoding.UTF8.GetByteCount(password.Text)<15||Encoding.UTF8.GetByteCount(password.Text)>128)){status.Text=DVRText.Get("Account approval, loopback gateway consent and a 15-128-byte password are required.");return;}
+  if(action=="password.configure"&&(!paired||!loopbackGateway.Checked||Encoding.UTF8.GetByteCount(password.Text)<15||Encoding.UTF8.GetByteCount(password.Text)>128)){status.Text=DVRText.Get("Account approval, loopback gateway consent and a 15-128-byte password are required.");return;}
   object values=new{};
   if(action=="tls.configure")values=new{publicOrigin=origin,certificateChain=certificate.Text,privateKey=key.Text,caCertificate=string.IsNullOrEmpty(ca.Text)?null:ca.Text,trustLocalCA=trustCA.Checked};
   if(action=="enrollment.start")values=new{deviceName="Desktop DVR",publicReachability="private"};
-  if(action=="password.configure")values=new{username=username.Text,password=password.Text,loopbackTLSGateway=trustProxy.Checked};
+  if(action=="password.configure")values=new{username=username.Text,password=password.Text,loopbackTLSGateway=loopbackGateway.Checked};
   busy=true;controls.ForEach(c=>c.Enabled=false);status.Text=DVRText.Get("Working...");
   try{var result=await Request(action,values);var code=result.ContainsKey("code")?result["code"] as string:"setup_failed";
    if(code=="enrollment_pending"){status.Text=result.ContainsKey("userCode")?DVRText.Get("Account approval code: ")+(string)result["userCode"]:DVRText.Get("Approval pending. Check again after the requested interval.");}
