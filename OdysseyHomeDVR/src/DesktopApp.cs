@@ -4,11 +4,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
-using System.Security.Cryptography.X509Certificates;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -150,7 +147,7 @@ internal sealed class DesktopApp : Form {
         status.Text = DVRText.Get("Working...");
         var executable = maintenance ? bundled : node.Text;
         var directory = home.Text;
-        string setup = new JavaScriptSerializer().Serialize(new { home = directory, storage = storage.Text, origin = origin.Text, retentionDays = retention.Text });
+        string installRequest = new JavaScriptSerializer().Serialize(new { home = directory, storage = storage.Text, origin = origin.Text, retentionDays = retention.Text });
         var result = await System.Threading.Tasks.Task.Run(() => {
             try {
                 string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"resources\desktop\controller.mjs");
@@ -162,7 +159,7 @@ internal sealed class DesktopApp : Form {
                 var allowed = new HashSet<string>(new[] { "PATH", "HOME", "USER", "USERPROFILE", "LOCALAPPDATA", "APPDATA", "SYSTEMROOT", "WINDIR", "COMSPEC", "PATHEXT", "TEMP", "TMP", "LANG", "LC_ALL", "DOCKER_HOST", "DOCKER_CONTEXT", "DOCKER_CONFIG", "DOCKER_TLS_VERIFY", "DOCKER_CERT_PATH" }, StringComparer.OrdinalIgnoreCase);
                 foreach (var key in startInfo.EnvironmentVariables.Keys.Cast<string>().ToArray()) if (!allowed.Contains(key)) startInfo.EnvironmentVariables.Remove(key);
                 using (var process = Process.Start(startInfo)) {
-                    if (action == "install") process.StandardInput.Write(setup);
+                    if (action == "install") process.StandardInput.Write(installRequest);
                     process.StandardInput.Close();
                     var output = process.StandardOutput.ReadToEndAsync(); var error = process.StandardError.ReadToEndAsync();
                     if (!process.WaitForExit(200000)) { process.Kill(); return new Dictionary<string, object>(); }
